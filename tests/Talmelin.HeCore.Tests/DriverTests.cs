@@ -28,7 +28,7 @@ namespace Talmelin.HeCore.Tests
             Assert.True(done(), "Result: " + driver.Result);
         }
 
-        /// <summary>Sends and waits for a result other than the one before it.</summary>
+        /// <summary>Sends, then waits for the result, which must differ from the one before it.</summary>
         private void Run(string action, string args, string result)
         {
             driver.Send(action, args);
