@@ -67,7 +67,7 @@ namespace Talmelin.HeCore {
                 // the driver disconnected.
                 Close();
                 if (model != "HE-2150UM-R" && model != "HE-2150UMD-R") { result = "Select HE-2150UM-R or HE-2150UMD-R"; return; }
-                System.Net.IPAddress ip;
+                IPAddress ip;
                 if (!IPv4(host, out ip)) {
                     result = "Enter a valid IPv4 address"; return; }
                 var s = new Session {
@@ -84,7 +84,7 @@ namespace Talmelin.HeCore {
 
         private static readonly System.Globalization.CultureInfo Invariant =
             System.Globalization.CultureInfo.InvariantCulture;
-        private static bool IPv4(string value, out System.Net.IPAddress ip) {
+        private static bool IPv4(string value, out IPAddress ip) {
             ip = null;
             string[] parts = (value ?? "").Trim().Split('.');
             if (parts.Length != 4) return false;
@@ -93,7 +93,7 @@ namespace Talmelin.HeCore {
                 if (parts[i].Length > 3 || !byte.TryParse(parts[i],
                         System.Globalization.NumberStyles.None, Invariant, out bytes[i]))
                     return false;
-            ip = new System.Net.IPAddress(bytes);
+            ip = new IPAddress(bytes);
             return true;
         }
 
@@ -363,7 +363,7 @@ namespace Talmelin.HeCore {
         }
         private void InvalidateReportsForWrite(string wire) {
             bool selectorWrite=wire.StartsWith("set input ")||wire.StartsWith("set autoswitch ")||wire.StartsWith("set output ")||wire.StartsWith("set pattern ")||wire.StartsWith("set user edid ");
-            var remove=new System.Collections.Generic.List<string>();
+            var remove=new List<string>();
             // Any write removes every cached command report, except the three selector reports.
             // Those are removed only by writes that change selection.
             foreach(string k in feedback.Keys) if(k.StartsWith("core:",StringComparison.OrdinalIgnoreCase) && (selectorWrite || (k!="core:get input"&&k!="core:get autoswitch"&&k!="core:get output status"))) remove.Add(k);
