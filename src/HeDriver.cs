@@ -10,10 +10,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Talmelin.HeCore {
@@ -82,8 +84,8 @@ namespace Talmelin.HeCore {
             }
         }
 
-        private static readonly System.Globalization.CultureInfo Invariant =
-            System.Globalization.CultureInfo.InvariantCulture;
+        private static readonly CultureInfo Invariant =
+            CultureInfo.InvariantCulture;
         private static bool IPv4(string value, out IPAddress ip) {
             ip = null;
             string[] parts = (value ?? "").Trim().Split('.');
@@ -91,7 +93,7 @@ namespace Talmelin.HeCore {
             byte[] bytes = new byte[4];
             for (int i = 0; i < parts.Length; i++)
                 if (parts[i].Length > 3 || !byte.TryParse(parts[i],
-                        System.Globalization.NumberStyles.None, Invariant, out bytes[i]))
+                        NumberStyles.None, Invariant, out bytes[i]))
                     return false;
             ip = new IPAddress(bytes);
             return true;
@@ -272,20 +274,20 @@ namespace Talmelin.HeCore {
         private static bool Rejected(string body) {
             // Multiline mode lets a failure word at the start of any line mark the whole body as
             // rejected.
-            return System.Text.RegularExpressions.Regex.IsMatch(body,
+            return Regex.IsMatch(body,
                 "^(?:fail(?:ed)?|error|invalid|unknown command)\\b",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase |
-                System.Text.RegularExpressions.RegexOptions.Multiline);
+                RegexOptions.IgnoreCase |
+                RegexOptions.Multiline);
         }
         private bool CoreAllowed(Session s, string wire) {
             if (wire.StartsWith("set ip addr ")||wire.StartsWith("set subnet ")||wire.StartsWith("set gateway ")) {
                 // Addressing writes need a reading of "static" IP mode taken within the last 180
                 // seconds. StaticAt is -1 when there is no such reading.
                 if (s.StaticAt<0 || time.ElapsedMilliseconds-s.StaticAt>180000) { result="Read current static IP mode before changing addressing"; return false; } }
-            var m=System.Text.RegularExpressions.Regex.Match(wire,"^set audio ([012]) gain([+-])(\\d+(?:\\.\\d+)?)?$");
+            var m=Regex.Match(wire,"^set audio ([012]) gain([+-])(\\d+(?:\\.\\d+)?)?$");
             // A missing magnitude counts as 1, so "gain+" steps by one. Target 0 checks every
             // audio index up to the target count.
-            if(m.Success){ int t=int.Parse(m.Groups[1].Value,Invariant); decimal d; if(!decimal.TryParse(m.Groups[3].Value,System.Globalization.NumberStyles.AllowDecimalPoint,Invariant,out d)) d=1; if(m.Groups[2].Value=="-") d=-d;
+            if(m.Success){ int t=int.Parse(m.Groups[1].Value,Invariant); decimal d; if(!decimal.TryParse(m.Groups[3].Value,NumberStyles.AllowDecimalPoint,Invariant,out d)) d=1; if(m.Groups[2].Value=="-") d=-d;
                 // Each index needs a gain reading under 180 seconds old. The new value must stay
                 // within -79..0 for index 1 or -60..12 for index 2. For example, a stored -5 with
                 // "gain+8" gives 3, which is above 0, so the command is refused.
@@ -295,7 +297,7 @@ namespace Talmelin.HeCore {
             // Cached results are removed before sending, so a failed or rejected exchange cannot
             // leave a stale report behind. Any IP-mode command voids the static-IP reading.
             lock(sync){ if(!object.ReferenceEquals(s,current)||!CoreAllowed(s,job.Wire)) return; if(job.Query) feedback.Remove("core:"+job.Wire); else InvalidateReportsForWrite(job.Wire); if(job.Wire=="get ip mode"||job.Wire=="get ipconfig"||job.Wire.StartsWith("set ip mode ")) s.StaticAt=-1;
-                var am=System.Text.RegularExpressions.Regex.Match(job.Wire,"^(?:get|set) audio ([012]) (gain|mute)");
+                var am=Regex.Match(job.Wire,"^(?:get|set) audio ([012]) (gain|mute)");
                 // Subtracting 48 turns the digit character into its value. Gain and mute caches
                 // for the affected indexes are removed, and gain changes also void the reading
                 // that CoreAllowed needs.
@@ -313,7 +315,7 @@ namespace Talmelin.HeCore {
                 if (job.Secret) {
                     bool credential = job.Query;
                     bool admin = job.Wire == "get admin password" || job.Wire.StartsWith("set admin password ");
-                    var m=System.Text.RegularExpressions.Regex.Match(body,"^"+(admin?"Admin":"User")+" password:\\s*([^\\r\\n]{1,16})$",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var m=Regex.Match(body,"^"+(admin?"Admin":"User")+" password:\\s*([^\\r\\n]{1,16})$",RegexOptions.IgnoreCase);
                     // End clears the password fields, so the captured value is assigned after it
                     // and survives for one Get. The match needs the whole body to be a single
                     // password line.
@@ -327,10 +329,10 @@ namespace Talmelin.HeCore {
                 reply = Safe(body);
                 if (job.Reset) {
                     string scope = job.Wire == "reset all" ? "system and network settings" : "system settings";
-                    if (!System.Text.RegularExpressions.Regex.IsMatch(body,
+                    if (!Regex.IsMatch(body,
                             "^Sure to reset " + scope + " to default\\?\\s*Type\\s+[\"']yes[\"']\\s+after next prompt to confirm",
-                            System.Text.RegularExpressions.RegexOptions.IgnoreCase |
-                            System.Text.RegularExpressions.RegexOptions.Multiline)) {
+                            RegexOptions.IgnoreCase |
+                            RegexOptions.Multiline)) {
                         End(s, "Reset prompt unrecognized; reconnect"); return;
                     }
                     // The prompt gives the operator 30 seconds, and the worker enforces the same
@@ -351,11 +353,11 @@ namespace Talmelin.HeCore {
         private void StoreCore(Session s, string wire, string body) { feedback["core:"+wire]=Safe(body);
             // A reading of "static" records the time for CoreAllowed. Any other reading sets it
             // back to -1.
-            if(wire=="get ip mode"||wire=="get ipconfig") s.StaticAt=System.Text.RegularExpressions.Regex.IsMatch(body,"^IP mode:\\s*static\\s*$",System.Text.RegularExpressions.RegexOptions.IgnoreCase|System.Text.RegularExpressions.RegexOptions.Multiline)?time.ElapsedMilliseconds:-1;
-            var m=System.Text.RegularExpressions.Regex.Match(wire,"^get audio ([012]) (gain|mute)$"); if(!m.Success)return;
+            if(wire=="get ip mode"||wire=="get ipconfig") s.StaticAt=Regex.IsMatch(body,"^IP mode:\\s*static\\s*$",RegexOptions.IgnoreCase|RegexOptions.Multiline)?time.ElapsedMilliseconds:-1;
+            var m=Regex.Match(wire,"^get audio ([012]) (gain|mute)$"); if(!m.Success)return;
             int t=m.Groups[1].Value[0]-48; string f=m.Groups[2].Value;
             for(int i=1;i<=s.LastAudioTarget;i++){ if(t!=0&&t!=i)continue; string dom=i==1?"analog":"dante";
-                var vm=System.Text.RegularExpressions.Regex.Match(body,"^"+dom+" audio "+f+":[ \\t]*"+(f=="mute"?"(on|off)":"([+-]?\\d+(?:\\.\\d+)?)\\s*dB")+"[ \\t]*$",System.Text.RegularExpressions.RegexOptions.IgnoreCase|System.Text.RegularExpressions.RegexOptions.Multiline);
+                var vm=Regex.Match(body,"^"+dom+" audio "+f+":[ \\t]*"+(f=="mute"?"(on|off)":"([+-]?\\d+(?:\\.\\d+)?)\\s*dB")+"[ \\t]*$",RegexOptions.IgnoreCase|RegexOptions.Multiline);
                 // Gain values outside the index's range are skipped, so they neither update the
                 // cache nor refresh the reading time. Values are stored in upper case, for example
                 // "ON" or "-12.5".
@@ -374,7 +376,7 @@ namespace Talmelin.HeCore {
         /// The regex check first limits the text to plain signed decimals, so forms with exponents
         /// or group separators are rejected before parsing.
         /// </summary>
-        private static bool Number(string text,out decimal value){ value=0; return System.Text.RegularExpressions.Regex.IsMatch(text,"^[+-]?\\d+(?:\\.\\d+)?$") && decimal.TryParse(text,System.Globalization.NumberStyles.AllowLeadingSign|System.Globalization.NumberStyles.AllowDecimalPoint,Invariant,out value); }
+        private static bool Number(string text,out decimal value){ value=0; return Regex.IsMatch(text,"^[+-]?\\d+(?:\\.\\d+)?$") && decimal.TryParse(text,NumberStyles.AllowLeadingSign|NumberStyles.AllowDecimalPoint,Invariant,out value); }
         private sealed class Session {
             internal IPEndPoint Core; internal int LastAudioTarget; internal bool Online, Busy, Exclusive, Prompt; internal long PromptUntil; internal readonly Queue<Job> Jobs=new Queue<Job>();
             internal readonly AutoResetEvent Wake=new AutoResetEvent(false); internal readonly Socket Tcp=new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp); internal long StaticAt=-1;
