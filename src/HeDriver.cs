@@ -62,7 +62,7 @@ namespace Talmelin.HeCore {
         /// count is clamped to 6 - 4 = 2, so the result is "EF". An offset at or past the end
         /// returns "".
         /// </summary>
-        public string GetPart(string key,ushort offset,ushort count) { lock(sync){ string d; return key!=null && !key.StartsWith("password.",StringComparison.OrdinalIgnoreCase) && feedback.TryGetValue(key,out d) && offset<d.Length ? d.Substring(offset,Math.Min((int)count,d.Length-offset)) : ""; } }
+        public string GetPart(string key,ushort offset,ushort count) { lock(sync){ string d; return key!=null && !key.StartsWith("password.",StringComparison.OrdinalIgnoreCase) && feedback.TryGetValue(key,out d) && offset<d.Length ? d.Substring(offset,Math.Min(count,d.Length-offset)) : ""; } }
         public void Connect(string model, string host, ushort port) {
             lock (sync) {
                 // Any earlier session is ended first, so even a rejected model or address leaves
@@ -298,10 +298,9 @@ namespace Talmelin.HeCore {
             // leave a stale report behind. Any IP-mode command voids the static-IP reading.
             lock(sync){ if(!object.ReferenceEquals(s,current)||!CoreAllowed(s,job.Wire)) return; if(job.Query) feedback.Remove("core:"+job.Wire); else InvalidateReportsForWrite(job.Wire); if(job.Wire=="get ip mode"||job.Wire=="get ipconfig"||job.Wire.StartsWith("set ip mode ")) s.StaticAt=-1;
                 var am=Regex.Match(job.Wire,"^(?:get|set) audio ([012]) (gain|mute)");
-                // Subtracting 48 turns the digit character into its value. Gain and mute caches
-                // for the affected indexes are removed, and gain changes also void the reading
-                // that CoreAllowed needs.
-                if(am.Success){int t=am.Groups[1].Value[0]-48;string f=am.Groups[2].Value;for(int i=1;i<=s.LastAudioTarget;i++) if(t==0||t==i){feedback.Remove(f+(i==1?".analog":".dante"));if(f=="gain")s.GainAt[i]=-1;}}
+                // Gain and mute caches for the affected indexes are removed, and gain changes also
+                // void the reading that CoreAllowed needs.
+                if(am.Success){int t=am.Groups[1].Value[0]-'0';string f=am.Groups[2].Value;for(int i=1;i<=s.LastAudioTarget;i++) if(t==0||t==i){feedback.Remove(f+(i==1?".analog":".dante"));if(f=="gain")s.GainAt[i]=-1;}}
                 result="Transmitting"; }
             Transmit(s.Tcp, job.Wire);
             // These commands get no reply capture, and the session is ended right after sending
@@ -355,7 +354,7 @@ namespace Talmelin.HeCore {
             // back to -1.
             if(wire=="get ip mode"||wire=="get ipconfig") s.StaticAt=Regex.IsMatch(body,"^IP mode:\\s*static\\s*$",RegexOptions.IgnoreCase|RegexOptions.Multiline)?time.ElapsedMilliseconds:-1;
             var m=Regex.Match(wire,"^get audio ([012]) (gain|mute)$"); if(!m.Success)return;
-            int t=m.Groups[1].Value[0]-48; string f=m.Groups[2].Value;
+            int t=m.Groups[1].Value[0]-'0'; string f=m.Groups[2].Value;
             for(int i=1;i<=s.LastAudioTarget;i++){ if(t!=0&&t!=i)continue; string dom=i==1?"analog":"dante";
                 var vm=Regex.Match(body,"^"+dom+" audio "+f+":[ \\t]*"+(f=="mute"?"(on|off)":"([+-]?\\d+(?:\\.\\d+)?)\\s*dB")+"[ \\t]*$",RegexOptions.IgnoreCase|RegexOptions.Multiline);
                 // Gain values outside the index's range are skipped, so they neither update the
